@@ -6,7 +6,7 @@ using Autodesk.Revit.DB.Architecture;
 
 namespace DesiteRevitPlugin
 {
-    public class Utility
+    public static class Utility
     {
         public static string UniqueID_to_GUID(string uniqueID)
         {
@@ -304,7 +304,7 @@ namespace DesiteRevitPlugin
             return validLocation;
         }
 
-        public static long getValue(ElementId id)
+        public static long getValue(this ElementId id)
         {
 #if Revit2022 || Revit2023 || Revit2024
             return id.IntegerValue;

@@ -15,6 +15,11 @@ namespace RevitSyncProp
 {
     public class RevitParamHandler : IDisposable
     {
+        public enum HandlerResult
+        {
+            Grouped = 2
+        }
+
         const double _FOOT = 3.2808399;
         Autodesk.Revit.UI.UIApplication _uiApp;
         string _oriFile;

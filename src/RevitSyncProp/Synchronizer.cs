@@ -405,27 +405,27 @@ namespace RevitSyncProp
                 // datatype), and the loop below reads them in strides of six. Date and DateTime
                 // values are tagged as STRING.
                 paramList.AddRange(reader.sendListQuery(
-                        "SELECT ObjIndex,TypeID,bValue,Created,Updated," + (int)DataType.BOOLEAN + " FROM PropertyBool ORDER BY TypeID;"
+                        "SELECT ObjIndex,TypeID,bValue,Created,Updated," + (int)DataType.Bool + " FROM PropertyBool ORDER BY TypeID;"
                         ));
 
                 paramList.AddRange(reader.sendListQuery(
-                        "SELECT ObjIndex,TypeID,dateValue,Created,Updated," + (int)DataType.STRING + " FROM PropertyDate ORDER BY TypeID;"
+                        "SELECT ObjIndex,TypeID,dateValue,Created,Updated," + (int)DataType.String + " FROM PropertyDate ORDER BY TypeID;"
                         ));
 
                 paramList.AddRange(reader.sendListQuery(
-                        "SELECT ObjIndex,TypeID,dtValue,Created,Updated," + (int)DataType.STRING + " FROM PropertyDateTime ORDER BY TypeID;"
+                        "SELECT ObjIndex,TypeID,dtValue,Created,Updated," + (int)DataType.String + " FROM PropertyDateTime ORDER BY TypeID;"
                         ));
 
                 paramList.AddRange(reader.sendListQuery(
-                        "SELECT ObjIndex,TypeID,dValue,Created,Updated," + (int)DataType.DOUBLE + " FROM PropertyDouble ORDER BY TypeID;"
+                        "SELECT ObjIndex,TypeID,dValue,Created,Updated," + (int)DataType.Double + " FROM PropertyDouble ORDER BY TypeID;"
                         ));
 
                 paramList.AddRange(reader.sendListQuery(
-                        "SELECT ObjIndex,TypeID,lValue,Created,Updated," + (int)DataType.LONG + " FROM PropertyLong ORDER BY TypeID;"
+                        "SELECT ObjIndex,TypeID,lValue,Created,Updated," + (int)DataType.Int + " FROM PropertyLong ORDER BY TypeID;"
                         ));
 
                 paramList.AddRange(reader.sendListQuery(
-                        "SELECT ObjIndex,TypeID,sValue,Created,Updated," + (int)DataType.STRING + " FROM PropertyString ORDER BY TypeID;"
+                        "SELECT ObjIndex,TypeID,sValue,Created,Updated," + (int)DataType.String + " FROM PropertyString ORDER BY TypeID;"
                         ));
 
                 paramList.AddRange(reader.sendListQuery(
