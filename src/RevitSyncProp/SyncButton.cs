@@ -1,12 +1,24 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using System.Data.SQLite;
 
 
 namespace RevitSyncProp
 {
+    [Transaction(TransactionMode.Manual)]
+    public class SyncButton : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            new SyncDialog(commandData.Application).ShowDialog();
+            return Result.Succeeded;
+        }
+    }
+
     internal static class RevitTypes
     {
         /// <summary>
