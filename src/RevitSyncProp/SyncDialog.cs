@@ -49,7 +49,7 @@ namespace RevitSyncProp
             buttons.Controls.Add(button("buttonImportConfig", "Import Config...", (s, e) =>
             {
                 OpenFileDialog configDialog = new OpenFileDialog { Filter = "Config (*.desiteCfg.xml)|*.desiteCfg.xml" };
-                if (configDialog.ShowDialog(this) == DialogResult.OK) Config.checkAndRead(configDialog.FileName, this, _synchronizer, true);
+                if (configDialog.ShowDialog(this) == DialogResult.OK) importConfig(configDialog.FileName);
             }));
             buttons.Controls.Add(checkBoxUpdateOnlyNewer);
             buttons.Controls.Add(checkBoxCreateParameters);
@@ -77,6 +77,14 @@ namespace RevitSyncProp
                 openFileDialogSource.FileName = filename;
                 updateDataGridView();
             }
+        }
+
+        /// <summary>
+        /// Takes the mappings of another model's config; the source file stays.
+        /// </summary>
+        public void importConfig(string configFn)
+        {
+            Config.checkAndRead(configFn, this, _synchronizer, true);
         }
 
         public void updateDataGridView()

@@ -659,8 +659,8 @@ namespace RevitSyncProp
 
                         ParameterRecord pm = new ParameterRecord();
 
-                        // Value
-                        pm.value = pair.Value;
+                        // Value, as text like the XML export's: a JsonElement can't be converted to a number
+                        pm.value = pair.Value?.ToString();
 
                         // Type
                         pm.typeId = typeId;

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RevitAddin.Tests
 {
-    public class SyncTests
+    public partial class SyncTests
     {
         const string Walls = @"<model>
   <element id='100' uniqueId='0f3a6c1e-5b2d-4c8e-9f10-2a3b4c5d6e7f-00000064' category='Walls' name='Wall A'>
@@ -54,6 +54,22 @@ namespace RevitAddin.Tests
             }
             return path;
         }
+
+        const string IdA = "0f3a6c1e-5b2d-4c8e-9f10-2a3b4c5d6e7f-00000064";
+        const string IdB = "0f3a6c1e-5b2d-4c8e-9f10-2a3b4c5d6e80-00000065";
+
+        /// <summary>
+        /// Loads the export in SyncDialog, sets the options and clicks Synchronize.
+        /// </summary>
+        static string synchronize(Autodesk.Revit.UI.UIApplication uiApp, string export, bool onlyNewer = false, bool create = false) =>
+            Dialogs.show(new SyncDialog(uiApp), form =>
+            {
+                var dialog = (SyncDialog)form;
+                if (export != null) dialog.loadFile(export);
+                dialog.checkBoxUpdateOnlyNewer.Checked = onlyNewer;
+                dialog.checkBoxCreateParameters.Checked = create;
+                Dialogs.click(form, "buttonSynchronize");
+            });
 
         [Fact]
         public void SynchronizeWritesSqliteValuesAndKeepsTheConfig()
