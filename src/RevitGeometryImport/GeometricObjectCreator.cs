@@ -103,7 +103,8 @@ namespace RevitGeometryImport
             if (skipData3d)
             {
                 // There something wrong with this data3d node, having two solids inside
-                // In this case, just skip this node
+                // In this case, just skip this node and count it as an error
+                _stats.skipped.error++;
                 hadSolidOnceAlready = false;
                 data3dCurrentNode = data3d;
             }

@@ -73,6 +73,14 @@ namespace RevitGeometryImport
 
                 // Map property nodes
                 Dictionary<string, List<PropertyRecord>> propNodes = new Dictionary<string, List<PropertyRecord>>();
+                // Need to set up the dummy property so that the cpID gets rendered, for objects with
+                // and without properties
+                foreach (var tag in cpIdMap.Keys)
+                {
+                    List<PropertyRecord> record = new List<PropertyRecord>();
+                    record.Add(new PropertyRecord(cpIdMap[tag]));
+                    propNodes.Add(tag, record);
+                }
                 if (importProperties)
                 {
                     var propertyNodeSet = doc.GetElementsByTagName("property");
@@ -96,16 +104,6 @@ namespace RevitGeometryImport
                         propRecord.Add(new PropertyRecord(prop));
                     }
                     logWriter.WriteLine("Finished reading Properties; " + propertyNodeSet.Count.ToString() + " <property> tags found.");
-                }
-                else
-                {
-                    // Need to set up the dummy property so that the cpID gets rendered
-                    foreach (var tag in cpIdMap.Keys)
-                    {
-                        List<PropertyRecord> record = new List<PropertyRecord>();
-                        record.Add(new PropertyRecord(cpIdMap[tag]));
-                        propNodes.Add(tag, record);
-                    }
                 }
 
                 // Property parameter handler
