@@ -49,6 +49,42 @@ namespace RevitDWFExport
 
             return property;
         }
+
+        /// <summary>
+        /// Collects the properties of every parameter of the given elements and the materials
+        /// that those elements use, keyed by their id.
+        /// </summary>
+        public static ExportWorkerResult collectProperties(ExportWorkerParameters parameters)
+        {
+            ExportWorkerResult result = new ExportWorkerResult();
+            result.propertyList = new List<Property>();
+            result.materialDict = new Dictionary<long, Element>();
+            result.pxmlFileName = parameters.pxmlFileName;
+
+            foreach (KeyValuePair<Document, IList<Element>> documentElements in parameters.revitElements)
+            {
+                foreach (Element element in documentElements.Value)
+                {
+                    foreach (Parameter parameter in element.GetOrderedParameters())
+                    {
+                        Property property = parameterToProperty(parameter, element);
+                        if (property != null)
+                        {
+                            result.propertyList.Add(property);
+                        }
+                    }
+                    foreach (ElementId materialId in element.GetMaterialIds(false))
+                    {
+                        Element material = documentElements.Key.GetElement(materialId);
+                        if (material != null)
+                        {
+                            result.materialDict[materialId.getValue()] = material;
+                        }
+                    }
+                }
+            }
+            return result;
+        }
     }
 
     public class ExportWorkerParameters
