@@ -153,6 +153,15 @@ namespace Autodesk.Revit.DB
 
     public static class LabelUtils
     {
+        static LabelUtils()
+        {
+            // Labels are registered when the type ids are first defined.
+            foreach (var type in new[] { typeof(SpecTypeId), typeof(GroupTypeId), typeof(UnitTypeId) })
+            {
+                System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(type.TypeHandle);
+            }
+        }
+
         public static string GetLabelForGroup(ForgeTypeId groupTypeId) => label(groupTypeId, "Other");
 
         public static string GetLabelForUnit(ForgeTypeId unitTypeId) => label(unitTypeId, "");

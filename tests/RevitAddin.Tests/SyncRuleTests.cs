@@ -118,14 +118,14 @@ namespace RevitAddin.Tests
             string folder = Model.folder();
             var uiApp = Model.open(folder, @"<model><element id='100' uniqueId='" + IdA + @"' category='Walls'>
   <parameter name='Load' spec='Number'/><parameter name='Width' spec='Length'/><parameter name='Structural' spec='YesNo'/><parameter name='Count' spec='Integer'/>
-</element></model>");
-            string db = sqliteExport(folder, new[] { "Load|xs:string", "Width|xs:double", "Structural|xs:string", "Count|xs:string" }, new[] { IdA },
-                ("String", 0, 1, "2,5"), ("Double", 0, 2, 2.0), ("String", 0, 3, "true"), ("String", 0, 4, "many"));
+  <parameter name='Finish' spec='Material'/></element><material id='20' name='Oak'/></model>");
+            string db = sqliteExport(folder, new[] { "Load|xs:string", "Width|xs:double", "Structural|xs:string", "Count|xs:string", "Finish|xs:string" }, new[] { IdA },
+                ("String", 0, 1, "2,5"), ("Double", 0, 2, 2.0), ("String", 0, 3, "true"), ("String", 0, 4, "many"), ("String", 0, 5, "Oak"));
             string output = Dialogs.show(new SyncDialog(uiApp), form =>
             {
                 ((SyncDialog)form).loadFile(db);
                 var grid = form.Controls.OfType<System.Windows.Forms.DataGridView>().Single();
-                foreach (string type in new[] { "Load:Number", "Width:Length", "Structural:YesNo", "Count:Integer" })
+                foreach (string type in new[] { "Load:Number", "Width:Length", "Structural:YesNo", "Count:Integer", "Finish:Material" })
                 {
                     grid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().Single(r => (string)r.Cells["nameDesite"].Value == type.Split(':')[0])
                         .Cells["typeRevit"].Value = type.Split(':')[1];
@@ -138,6 +138,7 @@ namespace RevitAddin.Tests
             Assert.Equal(2.0 * 3.2808399, document.GetElement(new ElementId(100)).LookupParameter("Width").AsDouble(), 9);
             Assert.Equal(1, document.GetElement(new ElementId(100)).LookupParameter("Structural").AsInteger());
             Assert.Equal(0, document.GetElement(new ElementId(100)).LookupParameter("Count").AsInteger());
+            Assert.Equal(new ElementId(20), document.GetElement(new ElementId(100)).LookupParameter("Finish").AsElementId());
             Assert.Contains("type conversions failed", output);
         }
     }
