@@ -12,27 +12,35 @@ namespace RevitAddin.Tests
     static class Dialogs
     {
         /// <summary>
-        /// Shows the form modally, runs the steps once it is on screen, then closes it.
+        /// Runs the action and returns what it wrote to standard output.
         /// </summary>
-        public static string show(Form form, Action<Form> steps)
+        public static string output(Action action)
         {
             TextWriter stdout = Console.Out;
             StringWriter output = new StringWriter();
             Console.SetOut(output);
             try
             {
-                form.Shown += (s, e) =>
-                {
-                    try { steps(form); }
-                    finally { form.Close(); }
-                };
-                form.ShowDialog();
+                action();
             }
             finally
             {
                 Console.SetOut(stdout);
             }
             return output.ToString();
+        }
+
+        /// <summary>
+        /// Shows the form modally, runs the steps once it is on screen, then closes it.
+        /// </summary>
+        public static string show(Form form, Action<Form> steps)
+        {
+            form.Shown += (s, e) =>
+            {
+                try { steps(form); }
+                finally { form.Close(); }
+            };
+            return output(() => form.ShowDialog());
         }
 
         public static void click(Form form, string buttonName) => ((Button)form.Controls.Find(buttonName, true).Single()).PerformClick();

@@ -27,21 +27,16 @@ namespace RevitAddin.Tests
         /// </summary>
         static string import(UIApplication uiApp, string file, bool properties = true, bool replace = false)
         {
-            TextWriter stdout = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
             Document document = uiApp.ActiveUIDocument.Document;
             LogWriter log = new LogWriter(document.PathName, file, "test", "CPIXML Geometry Import", true);
             try
             {
-                ImportCPIXML.importCpixmlFile(file, document, true, properties, replace, log, new ImportDialog(uiApp));
+                return Dialogs.output(() => ImportCPIXML.importCpixmlFile(file, document, true, properties, replace, log, new ImportDialog(uiApp)));
             }
             finally
             {
                 log.close();
-                Console.SetOut(stdout);
             }
-            return output.ToString();
         }
 
         static DirectShape[] shapes(UIApplication uiApp) =>

@@ -10,6 +10,25 @@ namespace RevitAddin.Tests
     /// </summary>
     static class Model
     {
+        /// <summary>
+        /// A window family whose nested frame's read-only parameter is driven by a family parameter.
+        /// </summary>
+        public const string Windows = @"<model>
+  <family id='200' name='Window'>
+    <instance id='1' symbol='202' location='0.5 0 0'><parameter name='Frame Width' spec='Number' readOnly='true'/></instance>
+    <familyParameter name='Frame Width' spec='Number'><associated instance='1' parameter='Frame Width'/></familyParameter>
+  </family>
+  <symbol id='201' name='Window' family='200' min='0 0 0' max='3 0.5 4'/>
+  <symbol id='202' name='Frame' family='200' min='0 0 0' max='0.5 0.5 4'/>
+  <instance id='300' uniqueId='7c1d2e3f-4a5b-4c6d-8e9f-0a1b2c3d4e5f-0000012c' category='Windows' name='Window' symbol='201' location='10 0 3'>
+    <parameter name='Frame Width' spec='Number' value='0.2'/>
+  </instance>
+  <instance id='301' uniqueId='7c1d2e3f-4a5b-4c6d-8e9f-0a1b2c3d4e60-0000012d' category='Windows' name='Frame' symbol='202' superComponent='300' location='10.5 0 3'>
+    <parameter name='Frame Width' spec='Number' value='0.2' readOnly='true'/>
+  </instance>
+  <selection ids='301'/>
+</model>";
+
         public static string folder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "revitaddin-tests", Guid.NewGuid().ToString("N"));

@@ -124,11 +124,9 @@ namespace RevitAddin.Tests
             string output = Dialogs.show(new SyncDialog(uiApp), form =>
             {
                 ((SyncDialog)form).loadFile(db);
-                var grid = form.Controls.OfType<System.Windows.Forms.DataGridView>().Single();
                 foreach (string type in new[] { "Load:Number", "Width:Length", "Structural:YesNo", "Count:Integer", "Finish:Material" })
                 {
-                    grid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().Single(r => (string)r.Cells["nameDesite"].Value == type.Split(':')[0])
-                        .Cells["typeRevit"].Value = type.Split(':')[1];
+                    row(form, type.Split(':')[0]).Cells["typeRevit"].Value = type.Split(':')[1];
                 }
                 Dialogs.click(form, "buttonSynchronize");
             });
@@ -210,18 +208,7 @@ namespace RevitAddin.Tests
         {
             string folder = Model.folder();
             string nested = "7c1d2e3f-4a5b-4c6d-8e9f-0a1b2c3d4e60-0000012d";
-            var uiApp = Model.open(folder, @"<model>
-  <family id='200' name='Window'>
-    <instance id='1' symbol='202' location='0.5 0 0'><parameter name='Frame Width' spec='Number' readOnly='true'/></instance>
-    <familyParameter name='Frame Width' spec='Number'><associated instance='1' parameter='Frame Width'/></familyParameter>
-  </family>
-  <symbol id='201' name='Window' family='200' min='0 0 0' max='3 0.5 4'/>
-  <symbol id='202' name='Frame' family='200' min='0 0 0' max='0.5 0.5 4'/>
-  <instance id='300' category='Windows' symbol='201' location='10 0 3'><parameter name='Frame Width' spec='Number' value='0.2'/></instance>
-  <instance id='301' uniqueId='" + nested + @"' category='Windows' symbol='202' superComponent='300' location='10.5 0 3'>
-    <parameter name='Frame Width' spec='Number' value='0.2' readOnly='true'/>
-  </instance>
-</model>", "<model><element id='5' uniqueId='" + IdA + "' category='Walls'/></model>");
+            var uiApp = Model.open(folder, Model.Windows, "<model><element id='5' uniqueId='" + IdA + "' category='Walls'/></model>");
             string db = sqliteExport(folder, new[] { "Frame Width|xs:double" }, new[] { nested, IdA }, ("Double", 0, 1, 0.3), ("Double", 1, 1, 0.3));
 
             string output = synchronize(uiApp, db);
