@@ -86,37 +86,21 @@ namespace Autodesk.Revit.UI
 
     public enum TaskDialogCommandLinkId
     {
-        CommandLink1 = 1001,
-        CommandLink2,
-        CommandLink3,
-        CommandLink4
+        CommandLink1 = 1001
     }
 
     [Flags]
     public enum TaskDialogCommonButtons
     {
         None = 0,
-        Ok = 1,
-        Yes = 2,
-        No = 4,
-        Cancel = 8,
-        Retry = 16,
         Close = 32
     }
 
     public enum TaskDialogResult
     {
         None = 0,
-        Ok = 1,
-        Cancel = 2,
-        Retry = 4,
-        Yes = 6,
-        No = 7,
         Close = 8,
-        CommandLink1 = 1001,
-        CommandLink2,
-        CommandLink3,
-        CommandLink4
+        CommandLink1 = 1001
     }
 
     /// <summary>
@@ -178,8 +162,7 @@ namespace Autodesk.Revit.Attributes
 {
     public enum TransactionMode
     {
-        Manual = 1,
-        ReadOnly = 2
+        Manual = 1
     }
 
     [AttributeUsage(AttributeTargets.Class)]

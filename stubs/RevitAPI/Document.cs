@@ -412,8 +412,6 @@ namespace Autodesk.Revit.DB
     public enum DWFImageQuality
     {
         Default = 0,
-        Low,
-        Medium,
         High
     }
 

@@ -248,8 +248,7 @@ namespace Autodesk.Revit.DB
     public enum TessellatedShapeBuilderTarget
     {
         AnyGeometry = 0,
-        Solid,
-        Mesh
+        Solid
     }
 
     /// <summary>

@@ -218,11 +218,8 @@ namespace Autodesk.Revit.DB
     {
         internal DefinitionGroup(string filename, string name)
         {
-            Name = name;
             Definitions = new Definitions(filename, name);
         }
-
-        public string Name { get; }
 
         public Definitions Definitions { get; }
     }
