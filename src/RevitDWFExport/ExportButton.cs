@@ -17,7 +17,7 @@ namespace RevitDWFExport
             Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
             FlowLayoutPanel panel = new FlowLayoutPanel { Dock = DockStyle.Fill };
             panel.Controls.AddRange(new Control[] { roomObjects, textures, ok });
-            Form options = new Form { Text = "DESITE DWF Export", Width = 360, Height = 120, AcceptButton = ok };
+            Form options = new Form { Text = "DWF Export", Width = 360, Height = 120, AcceptButton = ok };
             options.Controls.Add(panel);
             if (options.ShowDialog() != DialogResult.OK)
             {

@@ -24,7 +24,7 @@ namespace RevitGeometryImport
         public ImportDialog(UIApplication uiApp)
         {
             _uiApp = uiApp;
-            Text = "DESITE CPIXML Import";
+            Text = "CPIXML Import";
             Width = 560;
             Height = 260;
 

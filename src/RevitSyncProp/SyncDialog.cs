@@ -26,14 +26,14 @@ namespace RevitSyncProp
             _synchronizer = new Synchronizer(uiApp);
             _document = uiApp.ActiveUIDocument.Document;
 
-            Text = "DESITE Parameter Synchronization";
+            Text = "Parameter Synchronization";
             Width = 900;
             Height = 500;
-            openFileDialogSource.Filter = "DESITE JSON export (*.json)|*.json|DESITE XML export (*.prjgeo.xml)|*.prjgeo.xml|DESITE database (*.db)|*.db";
+            openFileDialogSource.Filter = "JSON export (*.json)|*.json|XML export (*.prjgeo.xml)|*.prjgeo.xml|SQLite export (*.db)|*.db";
 
             _dataGridView.Columns.Add(new DataGridViewCheckBoxColumn { Name = "sync", HeaderText = "Sync" });
-            _dataGridView.Columns.Add(new DataGridViewTextBoxColumn { Name = "nameDesite", HeaderText = "Name", ReadOnly = true });
-            _dataGridView.Columns.Add(new DataGridViewTextBoxColumn { Name = "typeDesite", HeaderText = "Type", ReadOnly = true });
+            _dataGridView.Columns.Add(new DataGridViewTextBoxColumn { Name = "propertyName", HeaderText = "Name", ReadOnly = true });
+            _dataGridView.Columns.Add(new DataGridViewTextBoxColumn { Name = "propertyType", HeaderText = "Type", ReadOnly = true });
             _dataGridView.Columns.Add(new DataGridViewTextBoxColumn { Name = "parameterNameRevit", HeaderText = "Revit Parameter" });
             DataGridViewComboBoxColumn typeRevit = new DataGridViewComboBoxColumn { Name = "typeRevit", HeaderText = "Revit Type" };
             typeRevit.Items.AddRange(RevitTypes.StringList.ToArray());

@@ -146,9 +146,9 @@ namespace RevitAddin.Tests
 {
     public partial class SyncTests
     {
-        static System.Windows.Forms.DataGridViewRow row(System.Windows.Forms.Form form, string nameDesite) =>
+        static System.Windows.Forms.DataGridViewRow row(System.Windows.Forms.Form form, string propertyName) =>
             form.Controls.OfType<System.Windows.Forms.DataGridView>().Single().Rows.Cast<System.Windows.Forms.DataGridViewRow>()
-                .Single(r => (string)r.Cells["nameDesite"].Value == nameDesite);
+                .Single(r => (string)r.Cells["propertyName"].Value == propertyName);
 
         [Fact]
         public void ConfigIsRestoredOnOpeningAndAForeignConfigKeepsTheSourceAndResetsDates()
