@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 using System.Windows.Forms;
@@ -34,9 +35,9 @@ namespace RevitSyncProp
                 IndentChars = "  "
             };
 
-            // The writer creates or overwrites the file; an exception before Close leaves it open
-            // and partly written.
-            XmlWriter _xmlWriter = XmlWriter.Create(configFn, _settings);
+            // The writer creates or overwrites the file; an exception before Close leaves it partly
+            // written, and the using declaration still closes it.
+            using XmlWriter _xmlWriter = XmlWriter.Create(configFn, _settings);
             {
                 _xmlWriter.WriteStartDocument();
                 // The timestamp uses the current culture, so the comment text differs between
@@ -60,9 +61,9 @@ namespace RevitSyncProp
                         // The flag is stored as "1" or "0", which XmlConvert.ToBoolean reads back
                         // on load.
                         _xmlWriter.WriteAttributeString("synchronize", Convert.ToInt32(typeRec.synchronize).ToString());
-                        // The date is written in the current culture and read with
-                        // Convert.ToDateTime, so both must run under the same culture.
-                        _xmlWriter.WriteAttributeString("lastSynchronized", typeRec.lastSyncDate.ToString());
+                        // The date is written in the round-trip form, which reads back the same
+                        // under any culture.
+                        _xmlWriter.WriteAttributeString("lastSynchronized", typeRec.lastSyncDate.ToString("o", CultureInfo.InvariantCulture));
                         // The Desite name goes in the element text, where checkAndRead reads it
                         // after the attributes.
                         _xmlWriter.WriteValue(typeRec.nameDesite);
@@ -85,7 +86,8 @@ namespace RevitSyncProp
 
             // Returns false only for a missing file; an existing file always returns true, even if
             // it holds no values.
-            XmlReader _xmlReader = XmlReader.Create(configFn);
+            // Closed below once read, and by the using declaration when a conversion throws.
+            using XmlReader _xmlReader = XmlReader.Create(configFn);
 
             // Read and check config XML
             int foundValues = 0;
@@ -166,8 +168,10 @@ namespace RevitSyncProp
                         p = _xmlReader.GetAttribute("lastSynchronized");
                         // Imported mappings get DateTime.MinValue, so every value counts as never
                         // synced in this model.
+                        // Configs written before the round-trip form hold the date in the culture
+                        // of the machine that wrote them.
                         if (p != null && !foreignConfig) {
-                            tr.lastSyncDate = Convert.ToDateTime(p);
+                            tr.lastSyncDate = DateTime.TryParseExact(p, "o", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime date) ? date : Convert.ToDateTime(p);
                         } else {
                             tr.lastSyncDate = DateTime.MinValue;
                         }

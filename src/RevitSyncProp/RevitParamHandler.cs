@@ -816,7 +816,8 @@ namespace RevitSyncProp
                             continue;
                         }
 
-                        Autodesk.Revit.DB.FamilyManager FM = doc.EditFamily(grandParentInstance.Symbol.Family).FamilyManager;
+                        Autodesk.Revit.DB.Document familyDoc = doc.EditFamily(grandParentInstance.Symbol.Family);
+                        Autodesk.Revit.DB.FamilyManager FM = familyDoc.FamilyManager;
                         foreach (Autodesk.Revit.DB.FamilyParameter fp in FM.Parameters)
                         {
                             foreach (Autodesk.Revit.DB.Parameter ap in fp.AssociatedParameters)
@@ -877,8 +878,12 @@ namespace RevitSyncProp
                                     fpr.fInst.Name + " (" + fpr.fInst.Id + ")' is ambiguous!");
                                     continue;
                                 }
-                                // Throws if no parameter of that name exists on the top-level
-                                // instance.
+                                // A type parameter has no parameter of that name on the top-level
+                                // instance; nothing is written through it.
+                                if (paramList.Count == 0)
+                                {
+                                    continue;
+                                }
                                 Autodesk.Revit.DB.Parameter newParam = paramList.First<Autodesk.Revit.DB.Parameter>();
                                 using (Autodesk.Revit.DB.TransactionGroup tGroup = new Autodesk.Revit.DB.TransactionGroup(doc))
                                 {
@@ -943,6 +948,7 @@ namespace RevitSyncProp
                                         fpr.fInst.Name + " (" + fpr.fInst.Id + ")' - Read-Only and no matching associated Family Parameter found!");
                             }
                         }
+                        familyDoc.Close(false);
                     }
                     // Merges all committed nested-family changes for this document into one undo
                     // step.
@@ -1014,16 +1020,18 @@ namespace RevitSyncProp
                             string nameMatch = "No";
                             string posMatch = "No";
 
+                            // A parameter of a family element that is no instance, such as a solid
+                            // form, matches neither by symbol name nor by bounding box.
                             Autodesk.Revit.DB.FamilyInstance e2 = assocParam.Element as Autodesk.Revit.DB.FamilyInstance;
-                            if (instance.Symbol.Name == e2.Symbol.Name)
+                            if (e2 != null && instance.Symbol.Name == e2.Symbol.Name)
                             {
                                 nameMatch = instance.Symbol.Name;
                             }
                             sb.AppendLine("Symbol Name identical: " + nameMatch);
                             
                             Autodesk.Revit.DB.BoundingBoxXYZ bbxyz = instance.Symbol.get_BoundingBox(null);
-                            Autodesk.Revit.DB.BoundingBoxXYZ bbxyzToo = e2.Symbol.get_BoundingBox(null);
-                            if (bbxyz.Min.IsAlmostEqualTo(bbxyzToo.Min) && bbxyz.Max.IsAlmostEqualTo(bbxyzToo.Max))
+                            Autodesk.Revit.DB.BoundingBoxXYZ bbxyzToo = e2?.Symbol.get_BoundingBox(null);
+                            if (e2 != null && bbxyz.Min.IsAlmostEqualTo(bbxyzToo.Min) && bbxyz.Max.IsAlmostEqualTo(bbxyzToo.Max))
                             {
                                 posMatch ="Yes";
                             }
@@ -1033,6 +1041,7 @@ namespace RevitSyncProp
                     }
                 }
             }
+            docFam.Close(false);
             Autodesk.Revit.UI.TaskDialog dia = new Autodesk.Revit.UI.TaskDialog("Parameter associations");
             dia.MainContent = sb.ToString();
             dia.TitleAutoPrefix = false;

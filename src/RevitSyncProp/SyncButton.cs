@@ -83,9 +83,10 @@ namespace RevitSyncProp
         public List<Object> sendListQuery(string cmd)
         {
             // only use with single collumn query
-            var command = new SQLiteCommand(connection);
+            // Both are disposed when the method is left, also when the query throws.
+            using var command = new SQLiteCommand(connection);
             command.CommandText = cmd;
-            var reader = command.ExecuteReader();
+            using var reader = command.ExecuteReader();
             List<Object> query = new List<Object>();
             while (reader.Read())
             {
@@ -96,9 +97,6 @@ namespace RevitSyncProp
                         query.Add(reader.GetValue(i));
                     else query.Add(null);
             }
-            reader.Close();
-            reader.Dispose();
-            command.Dispose();
             return query;
         }
     }

@@ -85,36 +85,42 @@ namespace RevitSyncProp
             // Prepares a list for reading the values from the database or XML
             string ext = Path.GetExtension(filename);
 
+            // Read into locals and kept only on success, like _syncFileName, so a file that fails
+            // to load leaves synchronize working on the last file that loaded. The mapping starts
+            // empty so ids from an earlier file cannot resolve datatypes for this one; an XML or
+            // JSON file that repeats an id makes Add throw.
+            SyncFileType syncFileType;
+            Dictionary<string, string> typeMapping = new Dictionary<string, string>();
+            XmlDocument xmlDocument = null;
+            DesitePropertyJsonExport jsonDict = null;
+
             // The extension comparison is case-sensitive, so ".DB" or ".Xml" falls to Unknown and
             // loadFile returns false.
             switch (ext)
             {
                 case ".db":
-                    this._syncFileType = SyncFileType.Database;
+                    syncFileType = SyncFileType.Database;
                     break;
                 case ".xml":
-                    this._syncFileType = SyncFileType.Xml;
+                    syncFileType = SyncFileType.Xml;
                     break;
                 case ".json":
-                    this._syncFileType = SyncFileType.Json;
+                    syncFileType = SyncFileType.Json;
                     break;
                 default:
-                    this._syncFileType = SyncFileType.Unknown;
+                    syncFileType = SyncFileType.Unknown;
                     break;
             }
-
-            // Cleared before reading so ids from an earlier file cannot resolve datatypes for this
-            // one; an XML or JSON file that repeats an id makes Add throw.
-            this._typeMapping.Clear();
 
             // List for the queried values from the file
             List<Object> list = new List<Object>();
 
             // -- Reads the parameter types from an existing database
-            if (_syncFileType == SyncFileType.Database)
+            if (syncFileType == SyncFileType.Database)
             {
-                // Reads the property types
-                SQLiteReader reader = new SQLiteReader(filename);
+                // Reads the property types; the reader is disposed when this block is left, on the
+                // error path too.
+                using SQLiteReader reader = new SQLiteReader(filename);
 
                 try
                 {
@@ -127,24 +133,21 @@ namespace RevitSyncProp
                     TaskDialog.Show("DB Error", "Error reading the database file.\nIt may be damaged or it was not created by DESITE BIM.");
                     return false;
                 }
-
-                // Skipped on the error path, because the catch returns before reaching it.
-                reader.Dispose();
             }
             // -- Reads the parameter types from an existing XML
-            else if (_syncFileType == SyncFileType.Xml)
+            else if (syncFileType == SyncFileType.Xml)
             {
                 // Reads the property types
                 XmlReaderSettings settings = new XmlReaderSettings();
-                // Closes the file handle once the document has loaded, so the export is not kept
-                // open while the dialog is in use.
+                // Closes the file handle when this block is left, so the export is not kept open
+                // while the dialog is in use.
                 settings.CloseInput = true;
-                XmlReader reader = XmlReader.Create(filename, settings);
+                using XmlReader reader = XmlReader.Create(filename, settings);
 
-                _xmlDocument = new XmlDocument();
-                _xmlDocument.Load(reader);
+                xmlDocument = new XmlDocument();
+                xmlDocument.Load(reader);
 
-                XmlNode repositoryNode = _xmlDocument.DocumentElement.SelectSingleNode("repository");
+                XmlNode repositoryNode = xmlDocument.DocumentElement.SelectSingleNode("repository");
                 if (repositoryNode != null)
                 {
                     XmlNode proptypesNode = repositoryNode.SelectSingleNode("propertyTypeSection");
@@ -164,14 +167,14 @@ namespace RevitSyncProp
                             list.Add(type);
 
                             // Same triple layout as the database query: id, name, datatype.
-                            this._typeMapping.Add(id, type);
+                            typeMapping.Add(id, type);
                         }
                     }
                 }
 
             }
             // -- Reads the parameter types
-            else if (_syncFileType == SyncFileType.Json)
+            else if (syncFileType == SyncFileType.Json)
             {
                 // -- Reads the parameter types
 
@@ -185,7 +188,7 @@ namespace RevitSyncProp
                     try { 
                         // The whole file is held in memory as one string before parsing, so a very
                         // large export can fail here.
-                        _jsonDict = System.Text.Json.JsonSerializer.Deserialize<DesitePropertyJsonExport>(json);
+                        jsonDict = System.Text.Json.JsonSerializer.Deserialize<DesitePropertyJsonExport>(json);
                     }
                     catch
                     {
@@ -194,13 +197,13 @@ namespace RevitSyncProp
                     }
 
                     // -- Parametertypes
-                    if (_jsonDict == null || _jsonDict.proptypes == null || _jsonDict.proptypes.Count == 0)
+                    if (jsonDict == null || jsonDict.proptypes == null || jsonDict.proptypes.Count == 0)
                     {
                         TaskDialog.Show("JSON Parser", "No Property Types found in the JSON file.");
                         return false;
                     }
 
-                    foreach (KeyValuePair<string, PropertyType> pair in _jsonDict.proptypes)
+                    foreach (KeyValuePair<string, PropertyType> pair in jsonDict.proptypes)
                     {
                         string id = pair.Key;
 
@@ -210,7 +213,7 @@ namespace RevitSyncProp
                         list.Add(typ.name);
                         list.Add(typ.type);
 
-                        this._typeMapping.Add(id, typ.type);
+                        typeMapping.Add(id, typ.type);
                     }
                 }
                 
@@ -269,6 +272,10 @@ namespace RevitSyncProp
             // Set only on success, so synchronize works on the last file that loaded without
             // error.
             _syncFileName = filename;
+            _syncFileType = syncFileType;
+            _typeMapping = typeMapping;
+            _xmlDocument = xmlDocument;
+            _jsonDict = jsonDict;
 
             return true;
         }
@@ -392,7 +399,8 @@ namespace RevitSyncProp
             {
                 // -- From the sqlite db
 
-                SQLiteReader reader = new SQLiteReader(_syncFileName);
+                // Disposed when this block is left, also when a query or a conversion throws.
+                using SQLiteReader reader = new SQLiteReader(_syncFileName);
 
                 // Read the ID <----> Revit ElementID table
                 iD_ObjID_ObjIndexList = reader.sendListQuery(
@@ -493,8 +501,6 @@ namespace RevitSyncProp
                 }
 
                 progressBar.Visible = false;
-
-                reader.Dispose();
             }
             // -- From the XML DESITE export
             else if (_syncFileType == SyncFileType.Xml)
@@ -909,8 +915,10 @@ namespace RevitSyncProp
 
                         foreach (ParameterRecord paramRec in paramRecordsList)
                         {
-                            // Assumes each record's type id is among the selected types;
-                            // getParamRecList is expected to return only those.
+                            // getParamRecList returns the records of every type; those the user
+                            // left unselected are not written anywhere, so they get no warning.
+                            if (!paramTypesById.ContainsKey(paramRec.typeId)) continue;
+
                             TypeRecord typeRec = paramTypesById[paramRec.typeId] as TypeRecord;
 
                             _logWriter.WriteLine("WARNING: parameter '" + typeRec.nameRevit + "', value '" + paramRec.value + "'" +

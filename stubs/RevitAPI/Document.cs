@@ -65,6 +65,17 @@ namespace Autodesk.Revit.DB
             return family.familyDocument;
         }
 
+        /// <summary>
+        /// A family document stays with its family here, so closing only checks that no
+        /// transaction is open, as Revit does.
+        /// </summary>
+        public bool Close(bool saveModified)
+        {
+            if (openTransactions > 0)
+                throw new Exceptions.InvalidOperationException("The document '" + Title + "' has an open transaction.");
+            return true;
+        }
+
         public bool Export(string folder, string name, ViewSet views, DWFExportOptions options) => export(folder, name, ".dwf", views, options);
 
         public bool Export(string folder, string name, ViewSet views, DWFXExportOptions options) => export(folder, name, ".dwfx", views, options);

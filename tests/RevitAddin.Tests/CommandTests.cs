@@ -23,7 +23,10 @@ namespace RevitAddin.Tests
         [Fact]
         public void ParameterAssociationsOfTheSelectedNestedInstanceAreShown()
         {
-            UIApplication uiApp = Model.open(Model.folder(), Model.Windows);
+            // The family parameter also drives a parameter of a family element that is no instance.
+            UIApplication uiApp = Model.open(Model.folder(), Model.Windows
+                .Replace("<familyParameter", "<element id='2' name='Extrusion'><parameter name='Frame Width' spec='Number'/></element><familyParameter")
+                .Replace("</familyParameter>", "<associated instance='2' parameter='Frame Width'/></familyParameter>"));
             string output = Dialogs.output(() =>
             {
                 string message = "";
@@ -31,6 +34,7 @@ namespace RevitAddin.Tests
             });
 
             Assert.Matches(@"'Frame Width\(\d+\)' <-> 'Frame Width\(-?\d+\)'\s+on Element: 1\s+Symbol Name identical: Frame\s+Symbol BB identical: Yes", output);
+            Assert.Matches(@"on Element: 2\s+Symbol Name identical: No\s+Symbol BB identical: No", output);
         }
     }
 }

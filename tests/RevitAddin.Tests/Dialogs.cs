@@ -43,6 +43,23 @@ namespace RevitAddin.Tests
             return output(() => form.ShowDialog());
         }
 
+        /// <summary>
+        /// Runs the action under the named culture, as on a machine set up for it.
+        /// </summary>
+        public static void inCulture(string name, Action action)
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(name);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
         public static void click(Form form, string buttonName) => ((Button)form.Controls.Find(buttonName, true).Single()).PerformClick();
 
         /// <summary>

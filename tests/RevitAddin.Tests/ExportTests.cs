@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Xml.Linq;
 using Autodesk.Revit.DB;
 using DesiteRevitPlugin;
@@ -64,16 +63,7 @@ namespace RevitAddin.Tests
         {
             var document = Model.open(Model.folder(), Tower).ActiveUIDocument.Document;
             Element wall = document.GetElement(new ElementId(100));
-            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
-            try
-            {
-                Assert.Equal("0.4572", ExportPXML.parameterToProperty(wall.LookupParameter("Width"), wall).propertyValue);
-            }
-            finally
-            {
-                Thread.CurrentThread.CurrentCulture = culture;
-            }
+            Dialogs.inCulture("de-DE", () => Assert.Equal("0.4572", ExportPXML.parameterToProperty(wall.LookupParameter("Width"), wall).propertyValue));
             Assert.Null(ExportPXML.parameterToProperty(wall.LookupParameter("Comments"), wall));
             using (var t = new Transaction(document))
             {

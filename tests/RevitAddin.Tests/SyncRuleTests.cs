@@ -156,23 +156,24 @@ namespace RevitAddin.Tests
             string folder = Model.folder();
             var uiApp = Model.open(folder, Walls);
             string db = sqliteExport(folder, new[] { "Fire Rating|xs:string", "Load|xs:double" }, new[] { IdA }, ("String", 0, 1, "F90"), ("Double", 0, 2, 1.0));
-            Dialogs.show(new SyncDialog(uiApp), form =>
+            Dialogs.inCulture("ko-KR", () => Dialogs.show(new SyncDialog(uiApp), form =>
             {
                 ((SyncDialog)form).loadFile(db);
                 ((SyncDialog)form).checkBoxUpdateOnlyNewer.Checked = true;
                 row(form, "Load").Cells["sync"].Value = false;
                 row(form, "Fire Rating").Cells["parameterNameRevit"].Value = "Fire Resistance";
                 Dialogs.click(form, "buttonSynchronize");
-            });
+            }));
 
+            // Read back on a machine with another date format.
             string restored = null;
-            Dialogs.show(new SyncDialog(uiApp), form =>
+            Dialogs.inCulture("en-US", () => Dialogs.show(new SyncDialog(uiApp), form =>
             {
                 var dialog = (SyncDialog)form;
                 restored = dialog.openFileDialogSource.FileName + "|" + dialog.openFileDialogSource.FilterIndex + "|" + dialog.checkBoxUpdateOnlyNewer.Checked + "|" +
                     row(form, "Load").Cells["sync"].Value + "|" + row(form, "Fire Rating").Cells["parameterNameRevit"].Value + "|" +
-                    (row(form, "Fire Rating").Cells["lastSync"].Value as string != "") + "|" + (row(form, "Load").Cells["lastSync"].Value as string);
-            });
+                    (DateTime.Parse((string)row(form, "Fire Rating").Cells["lastSync"].Value).Date == DateTime.Today) + "|" + (row(form, "Load").Cells["lastSync"].Value as string);
+            }));
             Assert.Equal(db + "|3|True|False|Fire Resistance|True|", restored);
 
             string otherFolder = Model.folder();
@@ -191,16 +192,27 @@ namespace RevitAddin.Tests
         }
 
         [Fact]
-        public void DeletedTypesAreLeftOutAndUnknownExtensionsRefused()
+        public void DeletedTypesAreLeftOutAndAnUnknownExtensionIsRefusedKeepingTheLoadedFile()
         {
             string folder = Model.folder();
-            var synchronizer = new Synchronizer(Model.open(folder, Walls));
+            var uiApp = Model.open(folder, Walls);
+            var synchronizer = new Synchronizer(uiApp);
             string text = Path.Combine(folder, "export.txt");
             File.WriteAllText(text, "");
+            string export = json(folder, "\"1\": {\"name\": \"Old\", \"type\": \"deleted\"}, \"2\": {\"name\": \"Fire Rating\", \"type\": \"xs:string\"}",
+                "{\"ID\": \"" + IdA + "\", \"2\": \"F60\"}");
 
             Assert.False(synchronizer.loadFile(text));
-            Assert.True(synchronizer.loadFile(json(folder, "\"1\": {\"name\": \"Old\", \"type\": \"deleted\"}, \"2\": {\"name\": \"Fire Rating\", \"type\": \"xs:string\"}", "")));
+            Assert.True(synchronizer.loadFile(export));
             Assert.Equal(new[] { "Fire Rating" }, synchronizer.TypeRecordList.Select(t => t.nameDesite));
+
+            Dialogs.show(new SyncDialog(uiApp), form =>
+            {
+                ((SyncDialog)form).loadFile(export);
+                ((SyncDialog)form).loadFile(text);
+                Dialogs.click(form, "buttonSynchronize");
+            });
+            Assert.Equal("F60", parameter(uiApp.ActiveUIDocument.Document, 100, "Fire Rating"));
         }
 
         [Fact]
@@ -209,14 +221,33 @@ namespace RevitAddin.Tests
             string folder = Model.folder();
             string nested = "7c1d2e3f-4a5b-4c6d-8e9f-0a1b2c3d4e60-0000012d";
             var uiApp = Model.open(folder, Model.Windows, "<model><element id='5' uniqueId='" + IdA + "' category='Walls'/></model>");
-            string db = sqliteExport(folder, new[] { "Frame Width|xs:double" }, new[] { nested, IdA }, ("Double", 0, 1, 0.3), ("Double", 1, 1, 0.3));
+            string db = sqliteExport(folder, new[] { "Frame Width|xs:double", "Mark|xs:string" }, new[] { nested, IdA },
+                ("Double", 0, 1, 0.3), ("Double", 1, 1, 0.3), ("String", 1, 2, "left out"));
 
-            string output = synchronize(uiApp, db);
+            string output = Dialogs.show(new SyncDialog(uiApp), form =>
+            {
+                ((SyncDialog)form).loadFile(db);
+                row(form, "Mark").Cells["sync"].Value = false;
+                Dialogs.click(form, "buttonSynchronize");
+            });
 
             Document document = uiApp.ActiveUIDocument.Document;
             Assert.Equal(0.3, document.GetElement(new ElementId(301)).LookupParameter("Frame Width").AsDouble(), 9);
             Assert.Contains("1 associated parameter(s) written", output);
             Assert.Contains("not been written to elements in linked documents", output);
+        }
+
+        [Fact]
+        public void NestedParameterDrivenByATypeParameterIsReportedAndLeft()
+        {
+            string folder = Model.folder();
+            var uiApp = Model.open(folder, Model.Windows.Replace("<parameter name='Frame Width' spec='Number' value='0.2'/>", ""));
+            string db = sqliteExport(folder, new[] { "Frame Width|xs:double" }, new[] { "7c1d2e3f-4a5b-4c6d-8e9f-0a1b2c3d4e60-0000012d" }, ("Double", 0, 1, 0.3));
+
+            string output = synchronize(uiApp, db);
+
+            Assert.Equal(0.2, uiApp.ActiveUIDocument.Document.GetElement(new ElementId(301)).LookupParameter("Frame Width").AsDouble(), 9);
+            Assert.Contains("no writeable associated parameter could be found", output);
         }
     }
 }
