@@ -22,8 +22,8 @@ namespace RevitDWFExport
         private static void _exportFile(string folder, string filename, Document document, bool exportRoomObjects, bool exportTextures, bool dwfX)
         {
             // The export runs inside a transaction on the document, so the caller must not already
-            // hold an open transaction on it.
-            Transaction transaction = new Transaction(document, "DESITE Plugin: Export to DWF/x");
+            // hold an open transaction on it; it is committed only when the export succeeds.
+            using Transaction transaction = new Transaction(document, "DESITE Plugin: Export to DWF/x");
             transaction.Start();
 
             try
@@ -51,8 +51,8 @@ namespace RevitDWFExport
                 {
                     document.Export(folder, filename, viewSet, dwfxOptions);
                 }
-            } catch { throw; }
-            finally { transaction.Commit(); }
+            } catch { transaction.RollBack(); throw; }
+            transaction.Commit();
         }
     }
 }

@@ -214,7 +214,7 @@ namespace RevitDWFExport
             else if (forgeTypeId == UnitTypeId.CubicYards) { unitName = "yard3"; }
             else if (forgeTypeId == UnitTypeId.UsGallons) { unitName = "Gallon"; }
             else if (forgeTypeId == UnitTypeId.Liters) { unitName = "lt"; }
-            else if (forgeTypeId == UnitTypeId.BritishThermalUnitsPerHourSquareFootDegreeFahrenheit) { unitName = "Watt/(m2*K)"; }
+            else if (forgeTypeId == UnitTypeId.BritishThermalUnitsPerHourSquareFootDegreeFahrenheit) { unitName = "BTU/(h*ft2*F)"; }
             else 
             { 
                 unitName = LabelUtils.GetLabelForUnit(forgeTypeId);
