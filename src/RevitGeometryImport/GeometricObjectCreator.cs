@@ -185,7 +185,17 @@ namespace RevitGeometryImport
             }
             
             var directShape = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
-            directShape.SetShape(brepBuilder);
+            // An element whose shape can't be set is removed again before the mesh fallback
+            // creates the object anew.
+            try
+            {
+                directShape.SetShape(brepBuilder);
+            }
+            catch
+            {
+                doc.Delete(directShape.Id);
+                throw;
+            }
             directShape.ApplicationId = "DESITE Revit Plugin";
             directShape.ApplicationDataId = id;
             directShape.Name = assertValidRevitObjectName(name); ;

@@ -131,9 +131,9 @@ namespace RevitGeometryImport
             foreach (Element mat in col)
             {
                 var param = mat.LookupParameter("cpID");
-                if (param != null && param.HasValue)
+                // A material the user duplicated carries the same cpID; the first one found is kept.
+                if (param != null && param.HasValue && !_materialsDict.ContainsKey(param.AsString()))
                 {
-                    // A second material with the same cpID makes Add throw.
                     _materialsDict.Add(param.AsString(), mat.Id);
                 }
             }

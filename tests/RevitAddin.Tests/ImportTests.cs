@@ -118,6 +118,12 @@ namespace RevitAddin.Tests
             Assert.Equal(new[] { "brick", "Brick_1" }, materials);
             Assert.Equal(2, shapes(uiApp).Length);
             Assert.DoesNotContain("Materials created", summary);
+
+            // A material the user duplicated in the model carries the same cpID.
+            var copied = Model.open(Model.folder(), "<model><material id='6' name='Brick'><parameter name='cpID' spec='Text' value='cp-mat'/></material>" +
+                "<material id='7' name='Brick copy'><parameter name='cpID' spec='Text' value='cp-mat'/></material></model>");
+            import(copied, file);
+            Assert.Equal(new ElementId(6), shapes(copied)[0].GetMaterialIds(false).Single());
         }
 
         [Fact]
