@@ -11,8 +11,8 @@ namespace RevitSyncProp
     enum SqlReadResult
     {
         /// <summary>
-        /// Values appear to be column positions of a read result row, so their order must not
-        /// change.
+        /// Column positions in a row of the property value queries, so their order must not
+        /// change; Count is the number of columns.
         /// </summary>
         ObjIndex = 0,
         TypeID,

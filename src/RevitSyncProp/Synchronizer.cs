@@ -451,26 +451,26 @@ namespace RevitSyncProp
                 progressBar.Visible = true;
 
                 // Read the param records from the result set
-                for (int i = 0; i < paramList.Count; i += 6)
+                for (int i = 0; i < paramList.Count; i += (int)SqlReadResult.Count)
                 {
                     // A null value skips the record, so it neither creates a parameter record nor
                     // moves the bar.
-                    if (paramList[i + 2] == null)
+                    if (paramList[i + (int)SqlReadResult.Value] == null)
                         continue;
 
                     ParameterRecord pm = new ParameterRecord();
 
                     // Value
-                    pm.value = paramList[i + 2];
+                    pm.value = paramList[i + (int)SqlReadResult.Value];
                     // Type
-                    pm.typeId = Convert.ToInt32(paramList[i + 1]);
+                    pm.typeId = Convert.ToInt32(paramList[i + (int)SqlReadResult.TypeID]);
                     // LastUpdate
-                    string dateCreated = paramList[i + 3].ToString();
+                    string dateCreated = paramList[i + (int)SqlReadResult.Created].ToString();
                     string dateUpdated = null;
 
-                    if (paramList[i + 4] != null)
+                    if (paramList[i + (int)SqlReadResult.Updated] != null)
                     {
-                        dateUpdated = paramList[i + 4].ToString();
+                        dateUpdated = paramList[i + (int)SqlReadResult.Updated].ToString();
                     }
 
                     // The Updated column wins; Created is the fallback when Updated is null or
@@ -485,10 +485,10 @@ namespace RevitSyncProp
                     }
 
                     // Datatype
-                    pm.type = (DataType)Convert.ToInt32(paramList[i + 5]);
+                    pm.type = (DataType)Convert.ToInt32(paramList[i + (int)SqlReadResult.DType]);
 
                     // Sorts the parameter record into the list
-                    string index_obj = Convert.ToString(paramList[i]);
+                    string index_obj = Convert.ToString(paramList[i + (int)SqlReadResult.ObjIndex]);
 
                     if (!paramRecords.ContainsKey(index_obj))
                     {
@@ -497,7 +497,7 @@ namespace RevitSyncProp
 
                     paramRecords[index_obj].Add(pm);
 
-                    progressBar.Value += 6;
+                    progressBar.Value += (int)SqlReadResult.Count;
                 }
 
                 progressBar.Visible = false;
