@@ -520,12 +520,12 @@ namespace RevitSyncProp
                 if (idToTypeRecord.ContainsKey(cpRecordSet[I].typeId))
                 {
                     typeIdInvalid = false;
-                    // Elements still inside a group are not written; the caller gets 2 so the
-                    // group can be dissolved and the element retried.
+                    // Elements still inside a group are not written; the caller gets Grouped so
+                    // the group can be dissolved and the element retried.
                     if (doc.GetElement(element.GroupId) is Autodesk.Revit.DB.Group)
                     {
                         // Element in a group and on top level of doc - Ungroup group and try again
-                        return 2;
+                        return (int)HandlerResult.Grouped;
                     }
                     TypeRecord tr = idToTypeRecord[cpRecordSet[I].typeId] as TypeRecord;
                     
