@@ -765,14 +765,14 @@ namespace RevitSyncProp
             this.propParamsWritten = 0;
             foreach (Autodesk.Revit.DB.Document doc in _delayedFamilyInstanceParams.Keys)
             {
-                using (Autodesk.Revit.DB.TransactionGroup treasGroup = new Autodesk.Revit.DB.TransactionGroup(doc))
+                using (Autodesk.Revit.DB.TransactionGroup transactionGroup = new Autodesk.Revit.DB.TransactionGroup(doc))
                 {
-                    treasGroup.Start("DESITE plugin: Parameter Sync. Nested Families");
-                    HashSet<Autodesk.Revit.DB.FamilyParameter> fprm = new HashSet<Autodesk.Revit.DB.FamilyParameter>();
+                    transactionGroup.Start("DESITE plugin: Parameter Sync. Nested Families");
+                    HashSet<Autodesk.Revit.DB.FamilyParameter> associatedFamilyParams = new HashSet<Autodesk.Revit.DB.FamilyParameter>();
                     foreach (FamilyInstanceParameterRecord fpr in _delayedFamilyInstanceParams[doc])
                     {
-                        // Reset fprm
-                        fprm.Clear();
+                        // Reset associatedFamilyParams
+                        associatedFamilyParams.Clear();
                         // Set values for isNotInValueList()
                         double dval = 0.0;
                         int ival = 0;
@@ -847,9 +847,9 @@ namespace RevitSyncProp
                                             {
                                                 // For some reason associatedFamilyParameter can be part of list multiple times! Those entries don't seem to be in the ac.Parameters list!
                                                 // although ac is in AssociatingElements, set() would fail
-                                                if (!fprm.Contains(fp))
+                                                if (!associatedFamilyParams.Contains(fp))
                                                 {
-                                                    fprm.Add(fp);
+                                                    associatedFamilyParams.Add(fp);
                                                 }                                                
                                             }
                                         }
@@ -857,7 +857,7 @@ namespace RevitSyncProp
                                 }
                             }
                         }
-                        if (fprm.Count == 0)
+                        if (associatedFamilyParams.Count == 0)
                         {
                             this._logWriter.WriteLine("ERROR: '" + fpr.tr.nameRevit + "', value '" + fpr.pvalue + "' NOT written to element '" +
                                     fpr.fInst.Name + " (" + fpr.fInst.Id + ")' - Read-Only and no associated Family Parameter found!");
@@ -867,7 +867,7 @@ namespace RevitSyncProp
                         {
                             bool success = false;
                             int index = 1;
-                            foreach (Autodesk.Revit.DB.FamilyParameter fp in fprm)
+                            foreach (Autodesk.Revit.DB.FamilyParameter fp in associatedFamilyParams)
                             {
                                 // The parameter is looked up by name on the top-level instance;
                                 // more than one match is ambiguous and skipped.
@@ -924,7 +924,7 @@ namespace RevitSyncProp
                                                 _logWriter.WriteLine("Associated Parameter written: '" + newParam.Definition.Name + "', value '" +
                                                 fpr.pvalue + "' written to element '" + parentInstance.Name + " (" + parentInstance.Id + ")' as proxy for '" + 
                                                 fpr.param.Definition.Name + "' on element '" + fpr.fInst.Name + " (" + fpr.fInst.Id + ")' [" +
-                                                index++.ToString() + "/" + fprm.Count + "]");
+                                                index++.ToString() + "/" + associatedFamilyParams.Count + "]");
                                                 break;
                                             }
                                             tGroup.RollBack();
@@ -935,7 +935,7 @@ namespace RevitSyncProp
                                         {
                                             // Any exception rolls back the whole nested-family
                                             // pass for this document before rethrowing.
-                                            treasGroup.RollBack();
+                                            transactionGroup.RollBack();
                                             throw;
                                         }
                                     }
@@ -952,7 +952,7 @@ namespace RevitSyncProp
                     }
                     // Merges all committed nested-family changes for this document into one undo
                     // step.
-                    treasGroup.Assimilate();
+                    transactionGroup.Assimilate();
                 }
             }
         }
@@ -992,18 +992,18 @@ namespace RevitSyncProp
             Autodesk.Revit.DB.FamilyInstance instance = elem as Autodesk.Revit.DB.FamilyInstance;
 
             // test if we are in the chain
-            Autodesk.Revit.DB.FamilyInstance s1 = elem as Autodesk.Revit.DB.FamilyInstance;
-            Autodesk.Revit.DB.FamilyInstance ss1 = s1.SuperComponent as Autodesk.Revit.DB.FamilyInstance;
-            while (ss1 != null)
+            Autodesk.Revit.DB.FamilyInstance parentInstance = elem as Autodesk.Revit.DB.FamilyInstance;
+            Autodesk.Revit.DB.FamilyInstance grandParentInstance = parentInstance.SuperComponent as Autodesk.Revit.DB.FamilyInstance;
+            while (grandParentInstance != null)
             {
-                s1 = ss1;
-                ss1 = s1.SuperComponent as Autodesk.Revit.DB.FamilyInstance;
+                parentInstance = grandParentInstance;
+                grandParentInstance = parentInstance.SuperComponent as Autodesk.Revit.DB.FamilyInstance;
             }
-            if (s1.Symbol.Family.IsEditable == false)
+            if (parentInstance.Symbol.Family.IsEditable == false)
             {
                 return;
             }
-            Autodesk.Revit.DB.Document docFam = doc.EditFamily(s1.Symbol.Family);
+            Autodesk.Revit.DB.Document docFam = doc.EditFamily(parentInstance.Symbol.Family);
             Autodesk.Revit.DB.FamilyManager fm = docFam.FamilyManager;
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             foreach (Autodesk.Revit.DB.Parameter parameter in elem.GetOrderedParameters())
@@ -1022,16 +1022,16 @@ namespace RevitSyncProp
 
                             // A parameter of a family element that is no instance, such as a solid
                             // form, matches neither by symbol name nor by bounding box.
-                            Autodesk.Revit.DB.FamilyInstance e2 = assocParam.Element as Autodesk.Revit.DB.FamilyInstance;
-                            if (e2 != null && instance.Symbol.Name == e2.Symbol.Name)
+                            Autodesk.Revit.DB.FamilyInstance associatedInstance = assocParam.Element as Autodesk.Revit.DB.FamilyInstance;
+                            if (associatedInstance != null && instance.Symbol.Name == associatedInstance.Symbol.Name)
                             {
                                 nameMatch = instance.Symbol.Name;
                             }
                             sb.AppendLine("Symbol Name identical: " + nameMatch);
                             
                             Autodesk.Revit.DB.BoundingBoxXYZ bbxyz = instance.Symbol.get_BoundingBox(null);
-                            Autodesk.Revit.DB.BoundingBoxXYZ bbxyzToo = e2?.Symbol.get_BoundingBox(null);
-                            if (e2 != null && bbxyz.Min.IsAlmostEqualTo(bbxyzToo.Min) && bbxyz.Max.IsAlmostEqualTo(bbxyzToo.Max))
+                            Autodesk.Revit.DB.BoundingBoxXYZ bbxyzToo = associatedInstance?.Symbol.get_BoundingBox(null);
+                            if (associatedInstance != null && bbxyz.Min.IsAlmostEqualTo(bbxyzToo.Min) && bbxyz.Max.IsAlmostEqualTo(bbxyzToo.Max))
                             {
                                 posMatch ="Yes";
                             }
