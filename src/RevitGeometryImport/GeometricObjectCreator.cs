@@ -198,7 +198,7 @@ namespace RevitGeometryImport
             }
             directShape.ApplicationId = "DESITE Revit Plugin";
             directShape.ApplicationDataId = id;
-            directShape.Name = assertValidRevitObjectName(name); ;
+            directShape.Name = assertValidRevitObjectName(name);
             if (solid)
             {
                 _stats.solidBrep++;
@@ -393,11 +393,11 @@ namespace RevitGeometryImport
         {
             if (possiblyT.Name == "t")
             {
-                var n = new List<XYZ>(3);
-                n.Add(_verticesList[int.Parse(possiblyT.Attributes["p1"].Value)]);
-                n.Add(_verticesList[int.Parse(possiblyT.Attributes["p2"].Value)]);
-                n.Add(_verticesList[int.Parse(possiblyT.Attributes["p3"].Value)]);
-                TessellatedFace newTFace = new TessellatedFace(n, matId);
+                var points = new List<XYZ>(3);
+                points.Add(_verticesList[int.Parse(possiblyT.Attributes["p1"].Value)]);
+                points.Add(_verticesList[int.Parse(possiblyT.Attributes["p2"].Value)]);
+                points.Add(_verticesList[int.Parse(possiblyT.Attributes["p3"].Value)]);
+                TessellatedFace newTFace = new TessellatedFace(points, matId);
                 tsBuilder.AddFace(newTFace);
             }
             else

@@ -16,8 +16,8 @@ namespace RevitGeometryImport
         private Dictionary<string, ElementId> _materialsDict;
         private Dictionary<string, XmlNode> _materialNodesDict;
         private HashSet<string> _usedNames;
-        private DataType _dt = DataType.String;
-        private ErrorFlags _ef = new ErrorFlags();
+        private DataType _dataType = DataType.String;
+        private ErrorFlags _errorFlags = new ErrorFlags();
 
         private int _createdCounter;
 
@@ -119,7 +119,7 @@ namespace RevitGeometryImport
             PropertyRecord cpIDRecord = new PropertyRecord(cpId);
             // Stores the source identifier so initMaterialsDict finds this material on a later
             // import.
-            paramHandler.setRevitParameter(doc, mat, cpIDRecord.tr, cpIDRecord.value, _dt, true, ref _ef);
+            paramHandler.setRevitParameter(doc, mat, cpIDRecord.tr, cpIDRecord.value, _dataType, true, ref _errorFlags);
 
             return newMatElementId;
         }
