@@ -197,9 +197,9 @@ namespace RevitDWFExport
             else if (forgeTypeId == UnitTypeId.Currency) { unitName = ""; }
             else if (forgeTypeId == UnitTypeId.WattsPerSquareMeterKelvin) { unitName = "Watt/(m2*K)"; }
             else if (forgeTypeId == UnitTypeId.SquareMeterKelvinsPerWatt) { unitName = "m2*K/Watt"; }
-            else if (forgeTypeId == UnitTypeId.KilojoulesPerKelvin) { unitName = "kJ/K"; ; }
-            else if (forgeTypeId == UnitTypeId.Acres) { unitName = "Acre"; ; }
-            else if (forgeTypeId == UnitTypeId.Hectares) { unitName = "ha"; ; }
+            else if (forgeTypeId == UnitTypeId.KilojoulesPerKelvin) { unitName = "kJ/K"; }
+            else if (forgeTypeId == UnitTypeId.Acres) { unitName = "Acre"; }
+            else if (forgeTypeId == UnitTypeId.Hectares) { unitName = "ha"; }
             else if (forgeTypeId == UnitTypeId.SquareMeters) { unitName = "m2"; }
             else if (forgeTypeId == UnitTypeId.SquareMillimeters) { unitName = "mm2"; }
             else if (forgeTypeId == UnitTypeId.SquareCentimeters) { unitName = "cm2"; }
