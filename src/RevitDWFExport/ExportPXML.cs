@@ -35,7 +35,6 @@ namespace RevitDWFExport
             // AsString; both cases are dropped here.
             if (property.propertyValue == null || property.propertyValue.Length <= 0)
             {
-                property = null;
                 return null;
             }
 

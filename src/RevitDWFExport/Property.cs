@@ -53,8 +53,7 @@ namespace RevitDWFExport
                     value = ConvertValue(parameter).ToString();
                     break;
                 case StorageType.Integer:
-                    int intVal = parameter.AsInteger();
-                    value = intVal.ToString();
+                    value = parameter.AsInteger().ToString();
                     break;
                 case StorageType.String:
                     value = parameter.AsString();

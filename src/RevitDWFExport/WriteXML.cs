@@ -104,8 +104,7 @@ namespace RevitDWFExport
         private static void writeXmlMaterials(XmlWriter writer, Dictionary<long, Element> materialDict)
         {
             writer.WriteStartElement("materialList");
-            var values = materialDict.Values;
-            foreach (Element material in values)
+            foreach (Element material in materialDict.Values)
             {
                 writer.WriteStartElement("material");
                 writer.WriteAttributeString("ID", material.Id.ToString());
@@ -145,20 +144,15 @@ namespace RevitDWFExport
 
 
             writer.WriteStartElement("projectLocationList");
-            var projectLocations = document.ProjectLocations;
-            foreach (ProjectLocation pl in projectLocations)
+            foreach (ProjectLocation pl in document.ProjectLocations)
             {
                 // This is the position of the internal origin for this location, so x, y and z
                 // give its offset east, north and up.
                 ProjectPosition projectPosition = pl.GetProjectPosition(XYZ.Zero);
 
-                double x_insert_in_meters = 0;
-                double y_insert_in_meters = 0;
-                double z_insert_in_meters = 0;
-
-                x_insert_in_meters = UnitUtils.ConvertFromInternalUnits(projectPosition.EastWest, UnitTypeId.Meters);
-                y_insert_in_meters = UnitUtils.ConvertFromInternalUnits(projectPosition.NorthSouth, UnitTypeId.Meters);
-                z_insert_in_meters = UnitUtils.ConvertFromInternalUnits(projectPosition.Elevation, UnitTypeId.Meters);
+                double x_insert_in_meters = UnitUtils.ConvertFromInternalUnits(projectPosition.EastWest, UnitTypeId.Meters);
+                double y_insert_in_meters = UnitUtils.ConvertFromInternalUnits(projectPosition.NorthSouth, UnitTypeId.Meters);
+                double z_insert_in_meters = UnitUtils.ConvertFromInternalUnits(projectPosition.Elevation, UnitTypeId.Meters);
 
                 // Rotation to true north, converted from radians to degrees, e.g. pi/2 becomes 90.
                 var angleValue = projectPosition.Angle * 180 / Math.PI;
