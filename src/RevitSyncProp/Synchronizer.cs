@@ -737,7 +737,7 @@ namespace RevitSyncProp
                 _logWriter.WriteLine("UNGROUPED ELEMENTS");
                 _logWriter.WriteLine("--");
 
-                int propertyParamsWrittenAndSleep = 0;
+                int elementsSinceDoEvents = 0;
 
                 // One transaction covers both ungrouped and grouped elements. An exception in
                 // updateElement returns from inside the using block, so the transaction is
@@ -807,14 +807,14 @@ namespace RevitSyncProp
                         }
 
                         // Give control back to Windows every n-th modified ELement to improve responsivness of windows
-                        propertyParamsWrittenAndSleep++;
+                        elementsSinceDoEvents++;
 
                         // Pumps the message loop after every 201 elements so the progress bar
                         // repaints during long runs.
-                        if (propertyParamsWrittenAndSleep > 200)
+                        if (elementsSinceDoEvents > 200)
                         {
                             System.Windows.Forms.Application.DoEvents();
-                            propertyParamsWrittenAndSleep = 0;
+                            elementsSinceDoEvents = 0;
                         }
                     }
 
@@ -1039,10 +1039,10 @@ namespace RevitSyncProp
 
             // Spaces become non-breaking spaces (char 160) and backslashes gain spaces around
             // them, so the path can wrap only at separators in the command link.
-            char blankChar = (char)160;
+            char nonBreakingSpaceChar = '\u00A0';
 
             string logFileNameLink = _logWriter.getLogFileName()
-                .Replace(' ', blankChar)
+                .Replace(' ', nonBreakingSpaceChar)
                 .Replace("\\", " \\ ");
 
             td.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "See log for details", logFileNameLink);
