@@ -13,8 +13,8 @@ namespace DesiteRevitPlugin
             int len = 36;
             string guidStr = uniqueID.Substring(0, len);
             Guid guid = new Guid(guidStr);
-            string Id = uniqueID.Substring(len + 1);
-            int id = int.Parse(Id, NumberStyles.AllowHexSpecifier);
+            string idHex = uniqueID.Substring(len + 1);
+            int id = int.Parse(idHex, NumberStyles.AllowHexSpecifier);
             int intGuid = int.Parse(uniqueID.Substring(28, 8), NumberStyles.AllowHexSpecifier);
             int intGuid2 = intGuid ^ id;
             string intGuid2Hex = intGuid2.ToString("x8");
