@@ -29,7 +29,7 @@ namespace RevitSyncProp
         public static void write(string configFn, string  desiteDB, Dictionary<string, TypeRecord> typeRecDict, bool syncOnlyNewer, bool createParameters)
         {
             // Create the config XML
-            XmlWriterSettings _settings = new()
+            XmlWriterSettings settings = new()
             {
                 Indent = true,
                 IndentChars = "  "
@@ -37,46 +37,46 @@ namespace RevitSyncProp
 
             // The writer creates or overwrites the file; an exception before Close leaves it partly
             // written, and the using declaration still closes it.
-            using XmlWriter _xmlWriter = XmlWriter.Create(configFn, _settings);
+            using XmlWriter xmlWriter = XmlWriter.Create(configFn, settings);
             {
-                _xmlWriter.WriteStartDocument();
+                xmlWriter.WriteStartDocument();
                 // The timestamp uses the current culture, so the comment text differs between
                 // machines.
-                _xmlWriter.WriteComment("This file was created by DESITE SyncProp plugin for Revit, " + System.DateTime.Now.ToString());
-                _xmlWriter.WriteStartElement("desiteCfg");
-                _xmlWriter.WriteElementString("desiteDB", desiteDB);
-                _xmlWriter.WriteElementString("syncOnlyNewer", (syncOnlyNewer) ? "1" : "0");
-                _xmlWriter.WriteElementString("createParameters", (createParameters) ? "1" : "0");
+                xmlWriter.WriteComment("This file was created by DESITE SyncProp plugin for Revit, " + System.DateTime.Now.ToString());
+                xmlWriter.WriteStartElement("desiteCfg");
+                xmlWriter.WriteElementString("desiteDB", desiteDB);
+                xmlWriter.WriteElementString("syncOnlyNewer", (syncOnlyNewer) ? "1" : "0");
+                xmlWriter.WriteElementString("createParameters", (createParameters) ? "1" : "0");
 
-                _xmlWriter.WriteStartElement("Parameters");
+                xmlWriter.WriteStartElement("Parameters");
                 {
                     // Each mapping is written in dictionary order; checkAndRead keys them again,
                     // so order carries no meaning.
                     foreach (TypeRecord typeRec in typeRecDict.Values)
                     {
-                        _xmlWriter.WriteStartElement("Parameter");
-                        _xmlWriter.WriteAttributeString("datatype", typeRec.typeDesite);
-                        _xmlWriter.WriteAttributeString("asRevitParam", typeRec.nameRevit);
-                        _xmlWriter.WriteAttributeString("asRevitParamType", RevitTypes.getNameByType(typeRec.typeRevit));
+                        xmlWriter.WriteStartElement("Parameter");
+                        xmlWriter.WriteAttributeString("datatype", typeRec.typeDesite);
+                        xmlWriter.WriteAttributeString("asRevitParam", typeRec.nameRevit);
+                        xmlWriter.WriteAttributeString("asRevitParamType", RevitTypes.getNameByType(typeRec.typeRevit));
                         // The flag is stored as "1" or "0", which XmlConvert.ToBoolean reads back
                         // on load.
-                        _xmlWriter.WriteAttributeString("synchronize", Convert.ToInt32(typeRec.synchronize).ToString());
+                        xmlWriter.WriteAttributeString("synchronize", Convert.ToInt32(typeRec.synchronize).ToString());
                         // The date is written in the round-trip form, which reads back the same
                         // under any culture.
-                        _xmlWriter.WriteAttributeString("lastSynchronized", typeRec.lastSyncDate.ToString("o", CultureInfo.InvariantCulture));
+                        xmlWriter.WriteAttributeString("lastSynchronized", typeRec.lastSyncDate.ToString("o", CultureInfo.InvariantCulture));
                         // The Desite name goes in the element text, where checkAndRead reads it
                         // after the attributes.
-                        _xmlWriter.WriteValue(typeRec.nameDesite);
-                        _xmlWriter.WriteEndElement();
+                        xmlWriter.WriteValue(typeRec.nameDesite);
+                        xmlWriter.WriteEndElement();
                     }
                 }
-                _xmlWriter.WriteEndElement();   // End Parameters
+                xmlWriter.WriteEndElement();   // End Parameters
 
-                _xmlWriter.WriteEndElement();   // End desiteCfg
-                _xmlWriter.WriteEndDocument();
+                xmlWriter.WriteEndElement();   // End desiteCfg
+                xmlWriter.WriteEndDocument();
             }
-            _xmlWriter.Flush();
-            _xmlWriter.Close();
+            xmlWriter.Flush();
+            xmlWriter.Close();
         }
 
         // Check if config exists. If yes, load it from file
@@ -87,26 +87,26 @@ namespace RevitSyncProp
             // Returns false only for a missing file; an existing file always returns true, even if
             // it holds no values.
             // Closed below once read, and by the using declaration when a conversion throws.
-            using XmlReader _xmlReader = XmlReader.Create(configFn);
+            using XmlReader xmlReader = XmlReader.Create(configFn);
 
             // Read and check config XML
             int foundValues = 0;
             int countMatches = 0;
 
-            while (_xmlReader.Read())
+            while (xmlReader.Read())
             {
-                if (_xmlReader.NodeType == XmlNodeType.Element)
+                if (xmlReader.NodeType == XmlNodeType.Element)
                 {
 
-                    if (_xmlReader.Name == "desiteDB") {
+                    if (xmlReader.Name == "desiteDB") {
                         // Steps onto the text node so Value holds the element content; an empty
                         // element leaves Value empty.
-                        _xmlReader.Read();
+                        xmlReader.Read();
                         // An imported config from another model keeps the current source file and
                         // loads only the mappings.
                         if (!foreignConfig) {
-                            dl.loadFile(_xmlReader.Value);
-                            dl.openFileDialogSource.FileName = _xmlReader.Value;
+                            dl.loadFile(xmlReader.Value);
+                            dl.openFileDialogSource.FileName = xmlReader.Value;
 
                             // FilterIndex is 1-based, so 2 and 3 select the second and third
                             // filters of the open dialog.
@@ -124,32 +124,32 @@ namespace RevitSyncProp
                         }
                     }
 
-                    if (_xmlReader.Name == "syncOnlyNewer")
+                    if (xmlReader.Name == "syncOnlyNewer")
                     {
-                        _xmlReader.Read();
-                        dl.checkBoxUpdateOnlyNewer.Checked = (_xmlReader.Value == "1");
+                        xmlReader.Read();
+                        dl.checkBoxUpdateOnlyNewer.Checked = (xmlReader.Value == "1");
                     }
 
-                    if (_xmlReader.Name == "createParameters")
+                    if (xmlReader.Name == "createParameters")
                     {
-                        _xmlReader.Read();
-                        dl.checkBoxCreateParameters.Checked = (_xmlReader.Value == "1");
+                        xmlReader.Read();
+                        dl.checkBoxCreateParameters.Checked = (xmlReader.Value == "1");
                     }
 
-                    if (_xmlReader.Name == "Parameter")
+                    if (xmlReader.Name == "Parameter")
                     {
                         TypeRecord tr = new ();
                         foundValues++;
 
-                        tr.typeDesite = _xmlReader.GetAttribute("datatype");
+                        tr.typeDesite = xmlReader.GetAttribute("datatype");
                         // Older files may hold plain type names, which are mapped to the "xs:"
                         // form here.
                         if (!tr.typeDesite.StartsWith("xs:")) tr.typeDesite = DesiteRevitPlugin.Utility.textToXs(tr.typeDesite);
 
 
-                        tr.nameRevit = _xmlReader.GetAttribute("asRevitParam");
+                        tr.nameRevit = xmlReader.GetAttribute("asRevitParam");
 
-                        string p = _xmlReader.GetAttribute("asRevitParamType");
+                        string p = xmlReader.GetAttribute("asRevitParamType");
                         // Without a stored Revit type, it is derived from the Desite data type.
                         if (p != null) {
                             tr.typeRevit = RevitTypes.getTypeByName(p);
@@ -157,7 +157,7 @@ namespace RevitSyncProp
                             tr.typeRevit = DesiteRevitPlugin.Utility.xsToRevitType(tr.typeDesite);
                         }
 
-                        p = _xmlReader.GetAttribute("synchronize");
+                        p = xmlReader.GetAttribute("synchronize");
                         if (p != null) {
                             tr.synchronize = XmlConvert.ToBoolean(p);
                         } else {
@@ -165,7 +165,7 @@ namespace RevitSyncProp
                             tr.synchronize = true;
                         }
 
-                        p = _xmlReader.GetAttribute("lastSynchronized");
+                        p = xmlReader.GetAttribute("lastSynchronized");
                         // Imported mappings get DateTime.MinValue, so every value counts as never
                         // synced in this model.
                         // Configs written before the round-trip form hold the date in the culture
@@ -178,8 +178,8 @@ namespace RevitSyncProp
 
                         // After the attributes, reading once more reaches the text node holding
                         // the Desite name.
-                        _xmlReader.Read();
-                        tr.nameDesite = _xmlReader.Value;
+                        xmlReader.Read();
+                        tr.nameDesite = xmlReader.Value;
 
                         // A later entry with the same key replaces an earlier one, but foundValues
                         // still counts both.
@@ -195,7 +195,7 @@ namespace RevitSyncProp
                 }
             
             }
-            _xmlReader.Close();
+            xmlReader.Close();
 
             // Update the config file list
             for (int i = 0; i < synchronizer.TypeRecordList.Count; i++)
